@@ -17,10 +17,11 @@ namespace RPHelper
 
         public static void ShowUpdateBalloon(string version)
         {
-            if (tray != null) { updateBalloon = true;
+            // The flag is set after the show: Mono reports the previous balloon closed inside it.
+            if (tray != null) {
                 tray.ShowBalloonTip(10000, "Вышла версия " + version,
                     "Установится при следующем запуске. Нажми здесь, чтобы обновить сейчас (займёт пару секунд).",
-                    ToolTipIcon.Info); }
+                    ToolTipIcon.Info); updateBalloon = true; }
         }
 
         static Icon LoadIcon()
