@@ -131,7 +131,7 @@ namespace RPHelper
                 if (Array.IndexOf(args, "--updated") < 0 && Updater.ApplyIfStaged(string.Join(" ", args))) return;
 
                 Settings settings = Settings.Load();
-                Log.Write("start: version 2.5.2, admin=" + Log.IsElevated + ", args=" + string.Join(" ", args));
+                Log.Write("start: version " + Updater.Version + ", admin=" + Log.IsElevated + ", args=" + string.Join(" ", args));
                 var form = new HostForm(settings);
                 // Forcing the handle now lets RegisterHotkey and the BeginInvoke in Updater.Ready
                 // work before the panel is ever shown.
@@ -206,7 +206,7 @@ namespace RPHelper
                 }
                 else if (Array.IndexOf(args, "--updated") >= 0)
                     tray.ShowBalloonTip(5000, "RP Helper обновлён",
-                        "Версия 2.5.2. Нажми " + settings.Hotkey + " в игре, чтобы открыть помощника.", ToolTipIcon.Info);
+                        "Версия " + Updater.Version + ". Нажми " + settings.Hotkey + " в игре, чтобы открыть помощника.", ToolTipIcon.Info);
                 else if (!fromHk)
                 {
                     tray.ShowBalloonTip(4000, "RP Helper запущен",
