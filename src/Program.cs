@@ -96,9 +96,9 @@ namespace RPHelper
                 return;
             }
 
-            // elevated ends up true only when the elevation request threw, and that drives the "no
+            // elevationFailed is set only when the elevation request threw, and that drives the "no
             // admin rights" balloon below.
-            bool elevated = false;
+            bool elevationFailed = false;
             if (!Log.IsElevated && Array.IndexOf(args, "--no-elevate") < 0)
             {
                 try
@@ -111,15 +111,15 @@ namespace RPHelper
                     // the elevated copy can become the owner.
                     return;
                 }
-                catch (Win32Exception) { elevated = true; }
+                catch (Win32Exception) { elevationFailed = true; }
             }
 
-            bool mineOwner;
+            bool createdNew;
             // The mutex is held for the whole run and released when this block ends, including on
             // the early returns.
-            using (var instanceMutex = new Mutex(true, "RPHelper.SingleInstance", out mineOwner))
+            using (var instanceMutex = new Mutex(true, "RPHelper.SingleInstance", out createdNew))
             {
-                if (!mineOwner)
+                if (!createdNew)
                 {
                     MessageBox.Show("RP Helper уже запущен — ищи значок у часов.", "RP Helper",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -190,7 +190,7 @@ namespace RPHelper
                 startTimer.Tick += (s, e) => { startTimer.Stop(); startWeb(); };
                 startTimer.Start();
 
-                bool fromHk = Array.IndexOf(args, "--tray") >= 0;
+                bool trayOnly = Array.IndexOf(args, "--tray") >= 0;
                 // Only one balloon appears, in priority order: busy hotkey, missing admin rights,
                 // just updated, plain start.
                 if (!form.HotkeyOk)
@@ -198,7 +198,7 @@ namespace RPHelper
                     tray.ShowBalloonTip(6000, "Клавиша " + settings.Hotkey + " занята",
                         "Открой помощника кликом по значку и смени клавишу в настройках.", ToolTipIcon.Warning);
                 }
-                else if (elevated)
+                else if (elevationFailed)
                 {
                     tray.ShowBalloonTip(8000, "Запущен без прав администратора",
                         "В игре клавиша " + settings.Hotkey + " может не срабатывать: игра работает от администратора. Перезапусти помощник и нажми «Да».",
@@ -207,13 +207,13 @@ namespace RPHelper
                 else if (Array.IndexOf(args, "--updated") >= 0)
                     tray.ShowBalloonTip(5000, "RP Helper обновлён",
                         "Версия " + Updater.Version + ". Нажми " + settings.Hotkey + " в игре, чтобы открыть помощника.", ToolTipIcon.Info);
-                else if (!fromHk)
+                else if (!trayOnly)
                 {
                     tray.ShowBalloonTip(4000, "RP Helper запущен",
                         "Нажми " + settings.Hotkey + " в игре, чтобы открыть помощника.", ToolTipIcon.Info);
                 }
 
-                if (settings.ShowOnStart && !fromHk) form.ShowPanel();
+                if (settings.ShowOnStart && !trayOnly) form.ShowPanel();
 
                 // The loop is tied to no form, so hiding the panel keeps the app running until
                 // Application.Exit.
