@@ -136,7 +136,7 @@ namespace RPHelper
                 // Forcing the handle now lets RegisterHotkey and the BeginInvoke in Updater.Ready
                 // work before the panel is ever shown.
                 form.CreateControl();
-                IntPtr owner = form.Handle;
+                _ = form.Handle;
                 form.HotkeyOk = form.RegisterHotkey();
                 Binder.Load();
                 Binder.Start();
@@ -150,7 +150,7 @@ namespace RPHelper
                 tray = new NotifyIcon { Icon = AppIcon, Visible = true };
                 UpdateTray(settings.Hotkey);
                 var menu = new ContextMenuStrip();
-                menu.Items.Add("Открыть", null, new EventHandler((s, e) => form.ShowPanel()));
+                menu.Items.Add("Открыть", null, (s, e) => form.ShowPanel());
                 menu.Items.Add("Наш Telegram", null, (s, e) => { try { Process.Start("https://t.me/example_channel"); } catch { } });
                 menu.Items.Add(new ToolStripSeparator());
                 menu.Items.Add("Выход", null, (s, e) => { tray.Visible = false; Application.Exit(); });
