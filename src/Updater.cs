@@ -62,7 +62,7 @@ namespace RPHelper
         static string Str(Dictionary<string, object> d, string k) => d != null && d.TryGetValue(k, out object v) && v != null ? Convert.ToString(v) : "";
         static int Int(Dictionary<string, object> d, string k) => int.TryParse(Str(d, k), out int v) ? v : 0;
 
-        static string q(string s) => "\"" + s.Replace("\"", "") + "\"";
+        static string Quote(string s) => "\"" + s.Replace("\"", "") + "\"";
 
         static void Clean()
         {
@@ -126,13 +126,13 @@ namespace RPHelper
                     "if ($ExeArgs) { Start-Process -FilePath $Exe -ArgumentList $ExeArgs } else { Start-Process -FilePath $Exe }",
                 }), new System.Text.UTF8Encoding(true));
 
-                string a = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File " + q(script) +
+                string a = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File " + Quote(script) +
                     " -ProcId " + Process.GetCurrentProcess().Id +
-                    " -Src " + q(Path.Combine(FilesDir, "RP Helper")) +
-                    " -Dst " + q(AppDir) +
-                    " -Exe " + q(Application.ExecutablePath) +
-                    " -ExeArgs " + q(string.IsNullOrEmpty(args) ? "--updated" : args + " --updated") +
-                    " -LogFile " + q(Path.Combine(Path.GetDirectoryName(Dir), "log.txt"));
+                    " -Src " + Quote(Path.Combine(FilesDir, "RP Helper")) +
+                    " -Dst " + Quote(AppDir) +
+                    " -Exe " + Quote(Application.ExecutablePath) +
+                    " -ExeArgs " + Quote(string.IsNullOrEmpty(args) ? "--updated" : args + " --updated") +
+                    " -LogFile " + Quote(Path.Combine(Path.GetDirectoryName(Dir), "log.txt"));
                 Process.Start(new ProcessStartInfo("powershell.exe", a) { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
                 Log.Write("update: ставлю версию " + Str(d, "version") + " (попытка " + tries + ")");
                 return true;
