@@ -21,7 +21,8 @@ namespace RPHelper
             if (tray != null) {
                 tray.ShowBalloonTip(10000, "Вышла версия " + version,
                     "Установится при следующем запуске. Нажми здесь, чтобы обновить сейчас (займёт пару секунд).",
-                    ToolTipIcon.Info); updateBalloon = true; }
+                    ToolTipIcon.Info);
+                updateBalloon = true; }
         }
 
         static Icon LoadIcon()
